@@ -35,7 +35,6 @@ namespace Zennedex.CalligraphyMaker
                 "WebView2Loader.dll");
             LogForeignLoader(ours);
 
-            CoreWebView2Environment env;
             CreateEnvironmentFn fn;
             ConstructorInfo wrap;
             // Only setup failures inside this block fall back to the SDK loader; once the direct
@@ -44,8 +43,8 @@ namespace Zennedex.CalligraphyMaker
             {
                 IntPtr module = LoadLibrary(ours);
                 if (module == IntPtr.Zero)
-                    throw new DllNotFoundException(string.Concat(ours,
-                        " (Win32 error ", Marshal.GetLastWin32Error(), ")"));
+                    throw new DllNotFoundException(ours +
+                        " (Win32 error " + Marshal.GetLastWin32Error() + ")");
                 IntPtr proc = GetProcAddress(module, "CreateCoreWebView2EnvironmentWithOptions");
                 if (proc == IntPtr.Zero)
                     throw new EntryPointNotFoundException(
@@ -102,8 +101,7 @@ namespace Zennedex.CalligraphyMaker
 
             object created = await handler.Task;
             Log.Write("WebView2 environment created via " + ours);
-            env = (CoreWebView2Environment)wrap.Invoke(new object[] { created });
-            return env;
+            return (CoreWebView2Environment)wrap.Invoke(new object[] { created });
         }
 
         private sealed class EnvironmentCompletedHandler : ICoreWebView2CreateEnvironmentCompleted
