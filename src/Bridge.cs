@@ -103,8 +103,7 @@ namespace Zennedex.CalligraphyMaker
             {
                 // A null state is turned into an empty string before starting; the loopback
                 // reports back to the page through _post.
-                var port = _loopback.Start(state ?? "", _post);
-                return port.ToString();
+                return _loopback.Start(state ?? "", _post).ToString();
             }
             catch (Exception e)
             {
@@ -201,7 +200,7 @@ namespace Zennedex.CalligraphyMaker
             // producing an empty file name.
             if (string.IsNullOrWhiteSpace(s)) return fallback;
             var chars = s.Trim().ToCharArray();
-            var bad = System.IO.Path.GetInvalidFileNameChars();
+            var bad = Path.GetInvalidFileNameChars();
             for (int i = 0; i < chars.Length; i++)
             {
                 if (Array.IndexOf(bad, chars[i]) >= 0) chars[i] = '-';
