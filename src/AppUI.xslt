@@ -17,6 +17,7 @@
                 hostedType="Addons\CalligraphyMaker\CalligraphyMaker.dll,Zennedex.CalligraphyMaker.Docker"
                 enable="true"/>
       <itemData guid="a41e9b27-5c83-4d0f-b6e2-93f7d1c8a052" type="checkButton"
+                dynamicCategory="2cc24a3e-fe24-4708-9a74-9c75406eebcd"
                 check="*Docker('e2b7c4a9-0f16-4b3d-8a5e-7c91d2f6b834')"
                 userCaption="Calligraphy Maker" enable="true"/>
     </xsl:copy>
